@@ -45,10 +45,10 @@ namespace Setup.InstallActions.Tests
             listener.Start();
             Task.Run(() =>
             {
-                HttpListenerContext request = listener.GetContext();
-                request.Response.StatusCode =
-                    request.Request.Url.AbsolutePath == "/tracker/Import.asmx" ? 200 : 404;
-                request.Response.Close();
+                HttpListenerContext context = listener.GetContext();
+                context.Response.StatusCode =
+                    context.Request.Url.AbsolutePath == "/tracker/Import.asmx" ? 200 : 404;
+                context.Response.Close();
             });
 
             File.WriteAllText(ConfigLocation, "#URL#");
